@@ -27,7 +27,7 @@ namespace Valnetix.ChefCollection
 
         public const string Guid = "valnetix.chef.collection";
         public const string Version = "0.2.0";
-        private string SkinId;
+        private string SkinId = "ChefScuttler";
         private static ChefPack instance;
         private string folder;
         private float deadline;
@@ -63,7 +63,7 @@ namespace Valnetix.ChefCollection
             // checked while waiting on Addressables loads, where CheckDeadline throws and the loop
             // below stops.
             instance.deadline = Time.realtimeSinceStartup + 45.0f;
-            var registration = instance.Register();
+            var registration = instance.RegisterOne();
             try
             {
                 while (true)
