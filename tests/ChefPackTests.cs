@@ -110,6 +110,7 @@ namespace Valnetix.ChefCollection.Tests
             Assert.Contains("CHEF_PACK_REGISTRATION_FAILED System.IO.InvalidDataException: " + error, game.Log);
             Assert.Single(game.Skins.skins);
             Assert.Single(game.DisplaySkins.skins);
+            Directory.Delete(folder, true);
         }
     }
 
