@@ -119,14 +119,13 @@ namespace Eclipse.AdvancedSkins
         /// </summary>
         public static IDisposable Register(SkinDef skin, Mesh mesh)
         {
-            var application = new Application { Skin = skin, Mesh = mesh };
+            var application = new Application { Mesh = mesh };
             applied.Add(application);
             return application;
         }
         internal static bool Applies(Mesh mesh) => applied.Any(a => a.Mesh == mesh);
         sealed class Application : IDisposable
         {
-            internal SkinDef Skin;
             internal Mesh Mesh;
             public void Dispose() => applied.Remove(this);
         }
