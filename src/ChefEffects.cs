@@ -45,7 +45,7 @@ namespace Valnetix.ChefCollection
         var chef = body ? body.GetComponent<ChefController>() : null;
         if(tool)
         {
-            visibleScale = tool.localScale;
+            if(masked) tool.localScale = visibleScale; else visibleScale = tool.localScale;
             masked = false;
             if(chef && chef.cleaversAway)
             {

@@ -258,7 +258,7 @@ namespace Eclipse.AdvancedSkins
             source.Observe(candidates, replaced);
             var layers = candidates.Select(c => c.Motion).OrderBy(m => m.Priority).SelectMany(m => m.Samples.Where(s => s.Weight > 0)
                 .Select(s => m.Group + " " + s.Clip.Id + " " + s.Weight.ToString("0.##", CultureInfo.InvariantCulture))).ToList();
-            foreach (var bone in bones) { bone.localPosition = Vector3.zero; bone.localRotation = Quaternion.identity; bone.localScale = Vector3.one; }
+            foreach (var bone in bones) { bone.localPosition = Vector3.zero; bone.localRotation = Quaternion.identity; }
             effects.Update();
             Show(layers.Count > 0 ? string.Join(", ", layers) : "fallback " + worn.FallbackClip + " 1");
         }

@@ -178,6 +178,12 @@ namespace Valnetix.ChefCollection.Tests
             game.Frames(1);
             Assert.Equal("RGBA(0.805, 0.948, 1.000, 1.000)", renderer.sharedMaterial.GetColor("_Color").ToString());
             Assert.Equal(Vector3.zero, tool.localScale);
+            game.Frames(1);
+            game.Part<ChefController>().cleaversAway = false;
+            game.Frames(1);
+            Assert.Equal(Vector3.one, tool.localScale);
+            game.Part<ChefController>().cleaversAway = true;
+            game.Frames(2);
             game.Skins.ApplySkin(0);
             game.Frames(1);
             Assert.Equal("matChef", renderer.sharedMaterial.name);
