@@ -51,26 +51,22 @@ namespace Eclipse.AdvancedSkins
     public static class SkinMesh
     {
         /// <summary>
-        /// Reads the text form: one "mesh name" line, "v x y z bone" vertices, each weighted wholly
-        /// to a bone of the bank, and "t a b c" triangles of vertex indexes.
+        /// Reads the text form: one "mesh name" line, "v x y z bone" vertices, each on a bone of the
+        /// bank, and "t a b c" triangles of vertex indexes.
         /// </summary>
         public static Mesh Read(Stream stream, MotionBank bank)
         {
-            var mesh = new Mesh(); var vertices = new List<Vector3>(); var weights = new List<BoneWeight>(); var triangles = new List<int>();
+            var mesh = new Mesh(); var vertices = new List<Vector3>(); var triangles = new List<int>();
             foreach (var f in Text.Records(stream))
             {
                 if (f[0] == "mesh" && f.Length == 2) mesh.name = f[1];
-                else if (f[0] == "v" && f.Length == 5 && Array.FindIndex(bank.Bones, b => b.Name == f[4]) is var bone && bone >= 0)
-                {
+                else if (f[0] == "v" && f.Length == 5 && bank.Bones.Any(b => b.Name == f[4]))
                     vertices.Add(new Vector3(Text.Number(f[1]), Text.Number(f[2]), Text.Number(f[3])));
-                    weights.Add(new BoneWeight { boneIndex0 = bone, weight0 = 1 });
-                }
                 else if (f[0] == "t" && f.Length == 4) triangles.AddRange(f.Skip(1).Select(i => (int)Text.Number(i)));
                 else throw new InvalidDataException("Unreadable skin mesh line: " + string.Join(" ", f));
             }
             if (triangles.Count == 0 || triangles.Any(i => i < 0 || i >= vertices.Count)) throw new InvalidDataException("Skin mesh without valid triangles");
-            mesh.vertices = vertices.ToArray(); mesh.boneWeights = weights.ToArray(); mesh.triangles = triangles.ToArray();
-            mesh.bindposes = Enumerable.Repeat(System.Numerics.Matrix4x4.Identity, bank.Bones.Length).ToArray();
+            mesh.vertices = vertices.ToArray(); mesh.triangles = triangles.ToArray();
             return mesh;
         }
     }

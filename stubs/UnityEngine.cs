@@ -227,13 +227,10 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
-    public struct BoneWeight { public int boneIndex0; public float weight0; }
-
     public sealed class Mesh : Object
     {
         public Vector3[] vertices = new Vector3[0];
         public int[] triangles = new int[0];
-        public BoneWeight[] boneWeights = new BoneWeight[0];
         public System.Numerics.Matrix4x4[] bindposes = new System.Numerics.Matrix4x4[0];
         /// <summary>
         /// Nothing is drawn here, so no tangents are kept.
