@@ -60,10 +60,10 @@ namespace Valnetix.ChefCollection
         // material, it is left alone.
         if(accent && renderer.sharedMaterial == accent)
         {
-            var shadow = body && DLC2Content.Buffs.boostedFrostEffect && body.HasBuff(DLC2Content.Buffs.boostedFrostEffect);
+            var frost = body && DLC2Content.Buffs.boostedFrostEffect && body.HasBuff(DLC2Content.Buffs.boostedFrostEffect);
             // At most 65% toward the boost color. For example, at boostBlend 1 the color is 0.35
             // original plus 0.65 tint.
-            accent.SetColor("_Color", Color.Lerp(originalColor, shadow ? new Color(0.70f, 0.92f, 1f) : new Color(1f, 0.83f, 0.6f), boostBlend * 0.65f));
+            accent.SetColor("_Color", Color.Lerp(originalColor, frost ? new Color(0.70f, 0.92f, 1f) : new Color(1f, 0.83f, 0.6f), boostBlend * 0.65f));
         }
     }
     public void Dispose()

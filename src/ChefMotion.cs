@@ -284,12 +284,12 @@ namespace Valnetix.ChefCollection
                 if (state.fullPathHash == Animator.StringToHash(layerName + ".FireDice")) { clip = "throw"; route = new Route(clip, "primary", 20, right); }
                 else if (state.fullPathHash == Animator.StringToHash(layerName + ".FireSliceAndDice")) { clip = "throw_boost"; route = new Route(clip, "primary", 20, right); }
                 // Override layers outrank Additive layers, which outrank the others.
-                int priority = layerName.Contains("Override") ? 30 : layerName.Contains("Additive") ? 20 : 10;
-                int layerRank = -1000 - layer;
+                int rank = layerName.Contains("Override") ? 30 : layerName.Contains("Additive") ? 20 : 10;
+                int sourceLayer = -1000 - layer;
                 // The token holds layer, occurrence serial and clip, so a replayed state reads as
                 // a new occurrence.
-                result.Add(Candidate(clip, route.Group, route.Priority, layerRank, state.normalizedTime,
-                    info.weight / clipWeight * transition * layerWeight, route.Mask, layer + ":" + occurrence.Serial + ":" + clip, priority));
+                result.Add(Candidate(clip, route.Group, route.Priority, sourceLayer, state.normalizedTime,
+                    info.weight / clipWeight * transition * layerWeight, route.Mask, layer + ":" + occurrence.Serial + ":" + clip, rank));
             }
         }
         public void Observe(List<NativeMotionCandidate> candidates, HashSet<string> replaced)
