@@ -115,7 +115,7 @@ namespace Valnetix.ChefCollection
             return bytes;
         }
 
-        private static SkinnedMeshRenderer Exact(GameObject model, string name)
+        private static SkinnedMeshRenderer ExactRenderer(GameObject model, string name)
         {
             var tr = model.transform.Find(name);
             if (!tr || !tr.GetComponent<SkinnedMeshRenderer>()) { throw new InvalidOperationException("Missing scoped CHEF renderer " + name); }
@@ -128,7 +128,7 @@ namespace Valnetix.ChefCollection
             // Once a native snapshot exists, the checks below are skipped. Later calls, such as
             // from SyncDisplaySkins, reuse the captured template.
             if (platformTemplate && platformTemplate.HasNativeSnapshot) { platformTemplate.Prepare(); return; }
-            var renderer = Exact(model, "meshChef");
+            var renderer = ExactRenderer(model, "meshChef");
             var anim = model.GetComponent<Animator>();
             // The tolerances are a scale within 0.1 of 100 on each axis (squared 0.01), rotation
             // within 0.1 degrees of -90 on X, and position within 0.01 of the origin (squared
@@ -240,7 +240,7 @@ namespace Valnetix.ChefCollection
             if (!nativeMaterial || !nativeMaterial.shader) { throw new InvalidOperationException("Native fallback material invalid"); }
             foreach (var rendererName in RendererNames)
             {
-                var nativeRenderer = Exact(modelPrefab, rendererName);
+                var nativeRenderer = ExactRenderer(modelPrefab, rendererName);
                 // First throws if the base skin has no mesh replacement for this renderer.
                 var replacement = baseParams.meshReplacements.First(r => r.renderer == nativeRenderer);
                 var fallback = replacement.mesh;
@@ -290,10 +290,10 @@ namespace Valnetix.ChefCollection
             foreach (var model in new[] { modelPrefab, displayModelPrefab })
             {
                 var visuals = model.AddComponent<ChefNativeVisuals>();
-                var skinned = Exact(model, "meshChef");
+                var skinned = ExactRenderer(model, "meshChef");
                 // Skip(1) drops "meshChef". The empties and fallback arrays are built from the
                 // same names in the same order, so their indexes line up.
-                var empties = RendererNames.Skip(1).Select(n => Exact(model, n)).ToArray();
+                var empties = RendererNames.Skip(1).Select(n => ExactRenderer(model, n)).ToArray();
                 visuals.Configure(skinned, skinMesh, empty, empties, RendererNames.Skip(1).Select(n => fallbackMeshes[n]).ToArray());
             }
             rendererInfo.defaultMaterial = material;
@@ -305,7 +305,7 @@ namespace Valnetix.ChefCollection
             skinParams.meshReplacements = RendererNames.Select(n =>
             {
                 return new SkinDefParams.MeshReplacement {
-                    renderer = Exact(modelPrefab, n),
+                    renderer = ExactRenderer(modelPrefab, n),
                     mesh = n == "meshChef" ? skinMesh : empty,
                     meshAddress = new AssetReferenceT<Mesh>("")
                 };
